@@ -88,18 +88,18 @@ public class AttachimentExtension : SoapExtension, IDisposable {
   /// <param name="message">出力を対象としているメッセージです。</param>
   public override void ProcessMessage(SoapMessage message) {
     switch (message.Stage) {
-      case SoapMessageStage.BeforeSerialize:
+      case SoapMessageStage.AfterSerialize:
         WriteOutput(message);
         break;
-      case SoapMessageStage.AfterDeserialize:
+      case SoapMessageStage.BeforeDeserialize:
         WriteInput(message);
 
         message.ContentType = "text/xml; charset=\"utf-8\"";
         break;
       default:
         throw new Exception("invalid stage");
-      case SoapMessageStage.BeforeDeserialize:
-      case SoapMessageStage.AfterSerialize:
+      case SoapMessageStage.BeforeSerialize:
+      case SoapMessageStage.AfterDeserialize:
         break;
     }
   }
