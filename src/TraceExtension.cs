@@ -201,8 +201,8 @@ public class AttachimentExtension : SoapExtension, IDisposable {
     {
     }
 
-    // メッセージ型がtext/xml以外ならば
-    if (message.ContentType.ToUpper().IndexOf("TEXT/XML") < 0) {
+    // メッセージ型がtext/xml以外で、boundaryがあれば
+    if (message.ContentType.ToUpper().IndexOf("TEXT/XML") < 0 && message.ContentType.ToLower().IndexOf("boundary=") >= 0) {
       // メッセージコピー
       Copy (oldStream, newStream);
       // ストリーム位置を0に戻す
@@ -218,7 +218,8 @@ public class AttachimentExtension : SoapExtension, IDisposable {
       // ストリームからタブンデータをとりだしてリーダーを作成する。
       TextReader r = TextReader.Synchronized(new StreamReader(newStream));
       // boundaryまで読みとばす。この部分は、使用しない為、読みとばし。
-      while (r.ReadLine() != boundary) { }
+      string line;
+      while ((line = r.ReadLine()) != boundary && line != null) { }
       string strSOAP = "<?xml version=\"1.0\" encoding=\"utf-8\"?>";
       string strLine = "";
       // イレギュラー				
@@ -345,7 +346,7 @@ public class AttachimentExtension : SoapExtension, IDisposable {
       // ストリームの読み込み位置を0に戻す
       newStream.Position = 0;
       // newStreamの長さをSOAPメッセージ情報の長さに変更
-      newStream.SetLength(strSOAP.Length);
+      newStream.SetLength(Encoding.UTF8.GetByteCount(strSOAP));
       // strSOAPのサイズ分のストリームの読み込み位置を0に戻す
       s.Position = 0;
       // ストリームの読み込み位置を0に戻す

@@ -120,7 +120,7 @@ public class TraceExtension : SoapExtension, IDisposable {
     RegistryKey rkHKLM = Registry.LocalMachine.OpenSubKey(regName, false);
     if (rkHKLM != null) {
       // ログフラグの値を取得
-      if ((int)rkHKLM.GetValue("SystemLogFlag") != 0) {
+      if ((rkHKLM.GetValue("SystemLogFlag") as int? ?? 0) != 0) {
         flg = true;
       }
       // ログファイル名を取得
@@ -157,7 +157,7 @@ public class TraceExtension : SoapExtension, IDisposable {
     RegistryKey rkHKLM = Registry.LocalMachine.OpenSubKey(regName, false);
     if (rkHKLM != null) {
       // ログフラグの値を取得
-      if ((int)rkHKLM.GetValue("DebugLogFlag") != 0) {
+      if ((rkHKLM.GetValue("DebugLogFlag") as int? ?? 0) != 0) {
         flg = true;
       }
       rkHKLM.Close();

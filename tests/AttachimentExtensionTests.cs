@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 public class AttachimentExtensionTests {
@@ -23,7 +24,7 @@ public class AttachimentExtensionTests {
     string log = Peer.Log(1);
     string temp = TempFile("Service.asmx", "report");
     byte[] data = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
-    string envelope = Peer.Envelope("Send", "cid:report.bin@backend", "");
+    string envelope = Peer.Envelope("Send", "cid:report.bin@backend", "<Note>添付</Note>"); // non-ASCII: sized in bytes
     string answer = WithAttachment(envelope, Convert.ToBase64String(data, Base64FormattingOptions.InsertLineBreaks));
     using (Peer peer = new Peer("Service.asmx", Multipart, answer)) {
       Assert.Equal("cid:report.bin@backend", new Proxy(peer.Url).Send("ping"));
@@ -37,8 +38,8 @@ public class AttachimentExtensionTests {
   [InlineData("GetUserAuthData", "<AuthNo>A17</AuthNo>", "GetUserAuthData", "AuthNoA17")]
   [InlineData("GetSMime/Service.asmx", "<AddressNo>B42</AddressNo>", "GetSMime", "AddressNoB42")]
   [InlineData("Service.asmx/GetSMime", "<AddressNo>B42</AddressNo>", "Service.asmx", "report")]
-  public void NamesTempFileFromFirstPathSegmentAndMethodsId(string path, string extra, string method, string id) {
-    Peer.Log(0);
+  public void NamesTempFileFromFirstPathSegmentAndMethodsIdWithLogValuesAbsent(string path, string extra, string method, string id) {
+    Peer.Log(null);
     string temp = TempFile(method, id);
     string envelope = Peer.Envelope("Send", "cid:report.bin@backend", extra);
     using (Peer peer = new Peer(path, Multipart, WithAttachment(envelope, "AQID"))) {
@@ -47,22 +48,28 @@ public class AttachimentExtensionTests {
     Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(temp));
   }
 
-  [Fact]
-  public void PassesPlainXmlAnswerUnchangedAndLogsIt() {
+  [Theory]
+  [InlineData("text/xml; charset=utf-8")]
+  [InlineData("application/soap+xml; charset=utf-8")]
+  public void PassesAnswerWithoutBoundaryUnchangedAndLogsIt(string contentType) {
     string log = Peer.Log(1);
     string envelope = Peer.Envelope("Send", "plain", "");
-    using (Peer peer = new Peer("Service.asmx", "text/xml; charset=utf-8", envelope)) {
+    using (Peer peer = new Peer("Service.asmx", contentType, envelope)) {
       Assert.Equal("plain", new Proxy(peer.Url).Send("ping"));
     }
     Assert.Matches("-----SoapResponse 127\\.0\\.0\\.1 at [^\n]*\n" + Regex.Escape(envelope), File.ReadAllText(log));
   }
 
-  [Fact]
-  public void FailsOnAttachmentThatIsNotBase64() {
+  [Theory]
+  [InlineData("not base64!", typeof(FormatException))]
+  [InlineData(null, typeof(NullReferenceException))] // no opening boundary line
+  public void FailsOnBrokenMultipart(string base64, Type error) {
     Peer.Log(0);
-    string answer = WithAttachment(Peer.Envelope("Send", "cid:report.bin@backend", ""), "not base64!");
-    using (Peer peer = new Peer("Service.asmx", Multipart, answer)) {
-      Assert.Throws<FormatException>(() => new Proxy(peer.Url).Send("ping"));
+    string envelope = Peer.Envelope("Send", "cid:report.bin@backend", "");
+    using (Peer peer = new Peer("Service.asmx", Multipart, base64 == null ? envelope : WithAttachment(envelope, base64))) {
+      Task call = Task.Run(() => new Proxy(peer.Url).Send("ping"));
+      Assert.True(((IAsyncResult)call).AsyncWaitHandle.WaitOne(10000));
+      Assert.IsType(error, call.Exception.InnerException);
     }
   }
 }

@@ -71,12 +71,15 @@ public sealed class Peer : IDisposable {
   }
 
   /// <summary>
-  /// The log file for 127.0.0.1, as the extensions name it, removed so that each test reads only its own calls.
+  /// Sets both log values (null: removes them) and returns the log file for 127.0.0.1, as the extensions name it,
+  /// removed so that each test reads only its own calls.
   /// </summary>
-  public static string Log(int systemLogFlag) {
+  public static string Log(int? systemLogFlag) {
     using (RegistryKey key = Registry.LocalMachine.CreateSubKey(LogKey)) {
-      key.SetValue("SystemLogFlag", systemLogFlag, RegistryValueKind.DWord);
-      key.SetValue("DebugLogFlag", systemLogFlag, RegistryValueKind.DWord);
+      foreach (string name in new[] { "SystemLogFlag", "DebugLogFlag" }) {
+        if (systemLogFlag == null) key.DeleteValue(name, false);
+        else key.SetValue(name, systemLogFlag, RegistryValueKind.DWord);
+      }
     }
     string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
     string log = Path.GetDirectoryName(local) + @"\" + Path.GetFileName(local) + @"\OpenApiSDK\1_0\openapilog_(127.0.0.1).txt";

@@ -15,9 +15,11 @@ public class TraceExtensionTests {
     }
   }
 
-  [Fact]
-  public void WithLoggingOffPassesMessagesAndWritesNoLog() {
-    string log = Peer.Log(0);
+  [Theory]
+  [InlineData(0)]
+  [InlineData(null)]
+  public void WithLoggingOffOrItsValuesAbsentPassesMessagesAndWritesNoLog(int? systemLogFlag) {
+    string log = Peer.Log(systemLogFlag);
     using (Peer peer = new Peer("Service.asmx", "text/xml; charset=utf-8", Peer.Envelope("Echo", "pong", ""))) {
       Assert.Equal("pong", new Proxy(peer.Url).Echo("ping"));
       Assert.Contains("<text>ping</text>", peer.Request);
