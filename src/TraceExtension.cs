@@ -334,7 +334,7 @@ public class AttachimentExtension : SoapExtension, IDisposable {
       // メッセージからメモリストリームを作成する。
       streamWriter = new StreamWriter(s, System.Text.Encoding.UTF8);
       TextWriter w = TextWriter.Synchronized(streamWriter);
-      w.Write(strSOAP.ToString());
+      w.Write(strSOAP);
       // バッファをクリアする
       w.Flush();
       // strSOAPのサイズ分のストリームの読み込み位置を0に戻す
@@ -383,7 +383,7 @@ public class AttachimentExtension : SoapExtension, IDisposable {
         // ログ情報出力
         wter.WriteLine("[" + Thread.CurrentThread.Name + "]" + "-----" + target + " " + IPString + " at " + DateTime.Now);
         // ファイルにメッセージを出力
-        wter.Write(strSOAP.ToString() + "\r\n");
+        wter.Write(strSOAP + "\r\n");
         // バッファをクリアする
         wter.Flush();
         // ライタのストリームを閉じる
@@ -456,10 +456,8 @@ public class AttachimentExtension : SoapExtension, IDisposable {
     /// </summary>
     private string AddIPString(string fname, string ip)
     {
-        string r = "";
         string path = Path.GetDirectoryName(fname);
         string fileName = Path.GetFileNameWithoutExtension(fname);
-        r = path + @"\" + fileName + @"_(" + ip + ").txt";
-        return r;
+        return path + @"\" + fileName + @"_(" + ip + ").txt";
     }
 }

@@ -181,11 +181,10 @@ public class TraceExtension : SoapExtension, IDisposable {
     // アセンブリ情報の取得 
     Assembly asm = Assembly.GetExecutingAssembly();
     if (asm != null) {
-      Assembly a = Assembly.GetExecutingAssembly();
-      if (a == null) {
+      if (asm == null) {
         strReturnVersion = "V2_0";
       }
-      AssemblyName aName = a.GetName();
+      AssemblyName aName = asm.GetName();
       if (aName == null) {
         strReturnVersion = "V2_0";
       }
@@ -391,10 +390,8 @@ public class TraceExtension : SoapExtension, IDisposable {
   /// IPを付けたファイル名を作る
   /// </summary>
   private string AddIPString(string fname, string ip) {
-    string r = "";
     string path = Path.GetDirectoryName(fname);
     string fileName = Path.GetFileNameWithoutExtension(fname);
-    r = path + @"\" + fileName + @"_(" + ip + ").txt";
-    return r;
+    return path + @"\" + fileName + @"_(" + ip + ").txt";
   }
 }
