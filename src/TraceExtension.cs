@@ -223,7 +223,7 @@ public class AttachimentExtension : SoapExtension, IDisposable {
       string strSOAP = "<?xml version=\"1.0\" encoding=\"utf-8\"?>";
       string strLine = "";
       // イレギュラー				
-      bool chkflg = false;
+      bool inAttachment = false;
       Stream ms = new MemoryStream();
       // 添付ファイル内容格納用の文字列を作成する。
       StreamWriter streamWriter = new StreamWriter(ms);
@@ -235,16 +235,16 @@ public class AttachimentExtension : SoapExtension, IDisposable {
         // 添付ファイルの先頭ならば。
         if (strLine.StartsWith(boundary)) {
           // 添付ファイルのデータを格納し終わっていたら、ループを抜ける。
-          if (chkflg) {
+          if (inAttachment) {
             break;
           } // データを格納しだしたらフラグを立てる。そして、バウンダリー文字列は改行つきになっているので、改行を削除する。
           else {
-            chkflg = true;
+            inAttachment = true;
             strLine = "";
           }
         }
           // 添付ファイルならば
-        else if (chkflg) {
+        else if (inAttachment) {
           // 改行を除去する
           if (!strLine.ToLower().StartsWith("content-") && !strLine.ToLower().StartsWith(" size") && strLine.Length != 0) {
             dataStringWriter.Write(strLine.Replace("\n", ""));
@@ -289,37 +289,37 @@ public class AttachimentExtension : SoapExtension, IDisposable {
       txtReader.Close();
       // メモリストリームを閉じる。
       ms.Close();
-      string filename = "";
+      string attachmentId = "";
       try {
           if (methodName == "GetUserAuthData") {
-              filename = strSOAP.Substring(strSOAP.IndexOf("<AuthNo>"), strSOAP.IndexOf("</AuthNo>") - strSOAP.IndexOf("<AuthNo>"));
-              filename = filename.Replace("<", "");
-              filename = filename.Replace(">", "");
+              attachmentId = strSOAP.Substring(strSOAP.IndexOf("<AuthNo>"), strSOAP.IndexOf("</AuthNo>") - strSOAP.IndexOf("<AuthNo>"));
+              attachmentId = attachmentId.Replace("<", "");
+              attachmentId = attachmentId.Replace(">", "");
           } else if (methodName == "GetSMime") {
-              filename = strSOAP.Substring(strSOAP.IndexOf("<AddressNo>"), strSOAP.IndexOf("</AddressNo>") - strSOAP.IndexOf("<AddressNo>"));
-              filename = filename.Replace("<", "");
-              filename = filename.Replace(">", "");
+              attachmentId = strSOAP.Substring(strSOAP.IndexOf("<AddressNo>"), strSOAP.IndexOf("</AddressNo>") - strSOAP.IndexOf("<AddressNo>"));
+              attachmentId = attachmentId.Replace("<", "");
+              attachmentId = attachmentId.Replace(">", "");
           } else {
-              filename = strSOAP.Substring(strSOAP.IndexOf("cid:"), strSOAP.IndexOf("@", strSOAP.IndexOf("cid:")) - strSOAP.IndexOf("cid:"));
-              filename = filename.Split(':')[1];
-              filename = filename.Split('.')[0];
+              attachmentId = strSOAP.Substring(strSOAP.IndexOf("cid:"), strSOAP.IndexOf("@", strSOAP.IndexOf("cid:")) - strSOAP.IndexOf("cid:"));
+              attachmentId = attachmentId.Split(':')[1];
+              attachmentId = attachmentId.Split('.')[0];
           }
       } catch (Exception) {
       }
 
       // ファイルの保存先フォルダ＋処理対象情報
-      string tmpflgName = "OpenApiSDK" + IPString.Replace(":", ".") + methodName + filename + ".tmp";
-      string tmpflgFolder = Path.GetTempPath() + @"\" + tmpflgName;
+      string tmpFileName = "OpenApiSDK" + IPString.Replace(":", ".") + methodName + attachmentId + ".tmp";
+      string tmpFilePath = Path.GetTempPath() + @"\" + tmpFileName;
       if (debuglogflg) {
-          System.Diagnostics.Trace.Write("[" + Thread.CurrentThread.Name + "][AttachmentExtension] FilePath:" + tmpflgFolder + "\n");
+          System.Diagnostics.Trace.Write("[" + Thread.CurrentThread.Name + "][AttachmentExtension] FilePath:" + tmpFilePath + "\n");
       }
 
       // ファイル出力
       try {
-        if (tmpflgName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) {
-          throw new IOException("Invalid file name: " + tmpflgName);
+        if (tmpFileName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) {
+          throw new IOException("Invalid file name: " + tmpFileName);
         }
-        FileStream tmpfile = new FileStream(tmpflgFolder, FileMode.Create, FileAccess.Write);
+        FileStream tmpfile = new FileStream(tmpFilePath, FileMode.Create, FileAccess.Write);
         tmpfile.Write(attachData, 0, attachData.Length);
         tmpfile.Close();
       } catch (Exception ex) {
