@@ -181,9 +181,6 @@ public class TraceExtension : SoapExtension, IDisposable {
     // アセンブリ情報の取得 
     Assembly asm = Assembly.GetExecutingAssembly();
     if (asm != null) {
-      if (asm == null) {
-        strReturnVersion = "V2_0";
-      }
       AssemblyName aName = asm.GetName();
       if (aName == null) {
         strReturnVersion = "V2_0";
